@@ -22,6 +22,7 @@ namespace Formulierer
         private double _opacity;
         private Border     _mainBorder;
         private TextBlock  _badgeLbl;
+        private TextBlock  _textLbl;
 
         public event Action              Klick;
         public event Action              LassoGeklickt;
@@ -39,7 +40,7 @@ namespace Formulierer
             _badgeLbl.Visibility = Visibility.Visible;
         }
 
-        public void AktualisierText(string text) { }
+        public void AktualisierText(string text) { if (_textLbl != null) _textLbl.Text = text; }
 
         public void AktualisierOpacity(double op)
         {
@@ -78,6 +79,7 @@ namespace Formulierer
                 VerticalAlignment  = VerticalAlignment.Top,
                 Margin             = new Thickness(0, 5, 0, 0)
             };
+            _textLbl = lbl;
 
             _badgeLbl = new TextBlock
             {
