@@ -255,10 +255,11 @@ namespace Formulierer
                 // Read before releasing, because ReleaseMouseCapture raises LostMouseCapture,
                 // which clears _hatGedraggt and _dragWasActive.
                 var hatCapture = border.IsMouseCaptured;
+                var gedraggt   = _hatGedraggt;
                 if (hatCapture) border.ReleaseMouseCapture();
                 // PositionChanged immer feuern wenn sich das Fenster bewegt hat
                 var fensterBewegt = Left != _dragStartLeft || Top != _dragStartTop;
-                bool war = _hatGedraggt || fensterBewegt;
+                bool war = gedraggt || fensterBewegt;
                 _hatGedraggt = false;
                 // A button-up without a preceding press on this border resets state and raises
                 // nothing.
