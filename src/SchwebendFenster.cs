@@ -115,7 +115,7 @@ namespace Formulierer
                 VerticalAlignment   = VerticalAlignment.Bottom,
                 Margin              = new Thickness(0, 0, 0, 1),
                 Child               = lassoLbl,
-                Cursor              = System.Windows.Input.Cursors.Cross
+                Cursor              = Cursors.Cross
             };
             lassoBorder.MouseEnter      += (_, _) => { lassoBorder.Background = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)); lassoLbl.Foreground = new SolidColorBrush(Colors.White); };
             lassoBorder.MouseLeave      += (_, _) => { lassoBorder.Background = Brushes.Transparent; lassoLbl.Foreground = new SolidColorBrush(Color.FromArgb(160, 255, 255, 255)); };
@@ -140,7 +140,7 @@ namespace Formulierer
                     Opacity     = 0.75
                 },
                 Child  = grid,
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Opacity = opacity
             };
 
