@@ -68,7 +68,7 @@ namespace Formulierer
             ShowInTaskbar = false;
             WindowStartupLocation = WindowStartupLocation.Manual;
 
-            var lbl = new TextBlock
+            _textLbl = new TextBlock
             {
                 Text               = "F",
                 Foreground         = new SolidColorBrush(Colors.White),
@@ -79,7 +79,6 @@ namespace Formulierer
                 VerticalAlignment  = VerticalAlignment.Top,
                 Margin             = new Thickness(0, 5, 0, 0)
             };
-            _textLbl = lbl;
 
             _badgeLbl = new TextBlock
             {
@@ -122,7 +121,7 @@ namespace Formulierer
             lassoBorder.MouseLeftButtonDown += (_, _) => { };
 
             var grid = new Grid();
-            grid.Children.Add(lbl);
+            grid.Children.Add(_textLbl);
             grid.Children.Add(_badgeLbl);
             grid.Children.Add(lassoBorder);
 
